@@ -25,7 +25,12 @@ class Program
             PrintJobs(webApp);
             do
             {
-                foreach (SPJobDefinition job in webApp.JobDefinitions) job.Execute(Guid.NewGuid());
+                foreach (SPJobDefinition job in webApp.JobDefinitions)
+                {
+                    // As with the timer service, a failed run is reported and the next one still comes.
+                    try { job.Execute(Guid.NewGuid()); }
+                    catch (Exception e) { Console.WriteLine("Run of " + job.Name + " failed: " + e.Message); }
+                }
                 Console.WriteLine("Items of the list (Enter runs the jobs again, end of input deactivates):");
                 foreach (SPListItem item in web.Lists["Active Directory Users"].Items)
                     Console.WriteLine("  " + string.Join(" | ", Fields.Select(field => field + ": " + item[field])));

@@ -36,22 +36,28 @@ namespace SyncAdUserToList
                 String[] ldapReturnValues = { "title", "whenChanged", "displayName", "department", "sAMAccountName", "userPrincipalName", "manager" };
                 using (DirectorySearcher searcher = new DirectorySearcher(myLdapConnection, ldapFilter, ldapReturnValues, SearchScope.Subtree))
                 {
-                    SearchResultCollection results = searcher.FindAll();
-
-                    // Each result is handled on its own, and a fresh site and web are opened per
-                    // user.
-                    foreach (SearchResult res in results)
+                    searcher.PageSize = 1000;
+                    using (SearchResultCollection results = searcher.FindAll())
                     {
-                        DirectoryEntry item = res.GetDirectoryEntry();
-                        // Accounts with no manager are never added or updated, so such a person is
-                        // absent from the list.
-                        if (item.Properties["manager"].Value == null) continue;
-                        String managerFullLdapName = item.Properties["manager"].Value.ToString();
-                        // The manager attribute holds a full distinguished name, which needs the
-                        // LDAP prefix to be bound; this bind uses the process identity, not the
-                        // configured credentials.
-                        DirectoryEntry manager = new DirectoryEntry("LDAP://" + managerFullLdapName);
-                        SaveItemIfNotExists(item, manager);
+                        // Each result is handled on its own, and a fresh site and web are opened per
+                        // user.
+                        foreach (SearchResult res in results)
+                        {
+                            using (DirectoryEntry item = res.GetDirectoryEntry())
+                            {
+                                // Accounts with no manager are never added or updated, so such a person is
+                                // absent from the list.
+                                if (item.Properties["manager"].Value == null) continue;
+                                String managerFullLdapName = item.Properties["manager"].Value.ToString();
+                                // The manager attribute holds a full distinguished name, which needs the
+                                // LDAP prefix to be bound; this bind uses the process identity, not the
+                                // configured credentials.
+                                using (DirectoryEntry manager = new DirectoryEntry("LDAP://" + managerFullLdapName))
+                                {
+                                    SaveItemIfNotExists(item, manager);
+                                }
+                            }
+                        }
                     }
                 }
             }
@@ -74,14 +80,14 @@ namespace SyncAdUserToList
                     if (searchResult.Count == 0)
                     {
                         var spItem = list.AddItem();
-                        // Optional attributes fall back to "Not Set"; account name, principal name
-                        // and whenChanged are read without a null check and throw if absent.
+                        // Optional attributes fall back to "Not Set"; account name and whenChanged
+                        // are read without a null check and throw if absent.
                         spItem["Full Name"] = user.Properties["displayName"].Value == null ? "Not Set" : user.Properties["displayName"].Value.ToString();
                         spItem["UserName"] = user.Properties["sAMAccountName"].Value.ToString();
                         spItem["Position"] = user.Properties["title"].Value == null ? "Not Set" : user.Properties["title"].Value.ToString();
                         spItem["Department"] = user.Properties["department"].Value == null ? "Not Set" : user.Properties["department"].Value.ToString();
-                        spItem["Email"] = user.Properties["userPrincipalName"].Value.ToString();
-                        spItem["ManagerEmail"] = manager.Properties["userPrincipalName"].Value.ToString();
+                        spItem["Email"] = user.Properties["userPrincipalName"].Value == null ? "Not Set" : user.Properties["userPrincipalName"].Value.ToString();
+                        spItem["ManagerEmail"] = manager.Properties["userPrincipalName"].Value == null ? "Not Set" : manager.Properties["userPrincipalName"].Value.ToString();
                         spItem["WhenModified"] = (DateTime)user.Properties["whenChanged"].Value;
                         spItem.Update();
                     }
@@ -101,8 +107,8 @@ namespace SyncAdUserToList
                             spItem["UserName"] = user.Properties["sAMAccountName"].Value.ToString();
                             spItem["Position"] = user.Properties["title"].Value == null ? "Not Set" : user.Properties["title"].Value.ToString();
                             spItem["Department"] = user.Properties["department"].Value == null ? "Not Set" : user.Properties["department"].Value.ToString();
-                            spItem["Email"] = user.Properties["userPrincipalName"].Value.ToString();
-                            spItem["ManagerEmail"] = manager.Properties["userPrincipalName"].Value.ToString();
+                            spItem["Email"] = user.Properties["userPrincipalName"].Value == null ? "Not Set" : user.Properties["userPrincipalName"].Value.ToString();
+                            spItem["ManagerEmail"] = manager.Properties["userPrincipalName"].Value == null ? "Not Set" : manager.Properties["userPrincipalName"].Value.ToString();
                             spItem["WhenModified"] = (DateTime)user.Properties["whenChanged"].Value;
                             spItem.Update();
                         }

@@ -45,7 +45,7 @@ namespace SyncAdUserToList
             }
             catch(Exception)
             {
-
+                throw;
             }
             base.Execute(targetInstanceId);
         }

@@ -2,7 +2,9 @@
 // members that src/ calls, handing the LDAP work on to Mono's Novell.Directory.Ldap.
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Novell.Directory.Ldap;
+using Novell.Directory.Ldap.Asn1;
 
 namespace System.DirectoryServices
 {
@@ -102,18 +104,45 @@ namespace System.DirectoryServices
 
         public DirectorySearcher(DirectoryEntry searchRoot, string filter) : this(searchRoot, filter, null, SearchScope.Subtree) { }
 
+        private const string PagedResults = "1.2.840.113556.1.4.319";
+
+        /// <summary>Above 0, results come in pages of this size (RFC 2696), past the server's size limit.</summary>
+        public int PageSize { get; set; }
+
+        /// <summary>Without pages, what came before the server's size limit is all there is, as with ADSI.</summary>
         public SearchResultCollection FindAll()
         {
             LdapConnection connection = searchRoot.Connect();
             try
             {
                 var results = new SearchResultCollection();
-                LdapSearchResults found = connection.Search(searchRoot.Dn, (int)scope, filter, propertiesToLoad, false);
-                while (found.hasMore())
+                sbyte[] cookie = new sbyte[0];
+                do
                 {
-                    string path = "LDAP://" + searchRoot.Server + "/" + found.next().DN;
-                    results.Add(new SearchResult(new DirectoryEntry(path, searchRoot.UserName, searchRoot.Password)));
-                }
+                    // No size limit is asked for, as DirectorySearcher.SizeLimit is 0: the server's holds.
+                    LdapSearchConstraints constraints = connection.SearchConstraints;
+                    constraints.MaxResults = 0;
+                    if (PageSize > 0)
+                    {
+                        var request = new Asn1Sequence(2);
+                        request.add(new Asn1Integer(PageSize));
+                        request.add(new Asn1OctetString(cookie));
+                        constraints.setControls(new LdapControl(PagedResults, false, request.getEncoding(new LBEREncoder())));
+                    }
+                    LdapSearchResults found = connection.Search(searchRoot.Dn, (int)scope, filter, propertiesToLoad, false, constraints);
+                    try
+                    {
+                        while (found.hasMore())
+                        {
+                            string path = "LDAP://" + searchRoot.Server + "/" + found.next().DN;
+                            results.Add(new SearchResult(new DirectoryEntry(path, searchRoot.UserName, searchRoot.Password)));
+                        }
+                    }
+                    catch (LdapException e) when (e.ResultCode == LdapException.SIZE_LIMIT_EXCEEDED) { }
+                    LdapControl page = found.ResponseControls?.FirstOrDefault(control => control.ID == PagedResults);
+                    cookie = page == null ? new sbyte[0]
+                        : ((Asn1OctetString)((Asn1Sequence)new LBERDecoder().decode(page.getValue())).get_Renamed(1)).byteValue();
+                } while (cookie.Length > 0);
                 return results;
             }
             finally { connection.Disconnect(); }
@@ -128,7 +157,10 @@ namespace System.DirectoryServices
         public void Dispose() { }
     }
 
-    public class SearchResultCollection : List<SearchResult> { }
+    public class SearchResultCollection : List<SearchResult>, IDisposable
+    {
+        public void Dispose() { }
+    }
 
     public class SearchResult
     {

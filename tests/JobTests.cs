@@ -88,7 +88,7 @@ public class JobTests
         SPListItem bob = items["bsmith"], carol = items["cjones"];
         Assert.Equal(new object[] { "Bob Smith", "Engineer", "Engineering", "bsmith@example.test", "aboss@example.test", new DateTime(2026, 1, 2, 10, 0, 0) },
             new[] { bob["Full Name"], bob["Position"], bob["Department"], bob["Email"], bob["ManagerEmail"], bob["WhenModified"] });
-        Assert.Equal(new object[] { "Carol Jones", "Not Set", "Not Set" }, new[] { carol["Full Name"], carol["Position"], carol["Department"] });
+        Assert.Equal(new object[] { "Carol Jones", "Not Set", "Not Set", "Not Set" }, new[] { carol["Full Name"], carol["Position"], carol["Department"], carol["Email"] });
     }
 
     [Fact]
@@ -113,11 +113,11 @@ public class JobTests
     }
 
     [Fact]
-    public void AMissingSettingLeavesTheListUntouched()
+    public void AMissingSettingFailsTheRunAndLeavesTheListUntouched()
     {
         Activate(leftOut: "syncPath");
         Add("gone", DateTime.UtcNow);
-        RunJobs();
+        Assert.ThrowsAny<Exception>(RunJobs);
         Assert.Equal(new[] { "gone" }, Items().Keys);
     }
 }

@@ -67,11 +67,12 @@ namespace SyncAdUserToList.Features.SyncAdUserToListFeature
                 schedule.Interval = 15;
                 job.Schedule = schedule;
                 job.Update();
+                retVal = true;
             }
             catch (Exception)
             {
-                // The return value is always false, whether or not the job was created.
-                return retVal;
+                // A job that can't be created fails the activation.
+                throw;
             }
             return retVal;
         }
