@@ -32,11 +32,11 @@ namespace SyncAdUserToList
             {
                 SPWebApplication webApp = this.Parent as SPWebApplication;
 
-                System.Configuration.Configuration rootWebConfig1 = WebConfigurationManager.OpenWebConfiguration("/", webApp.Name);
-                var syncPath = rootWebConfig1.AppSettings.Settings["syncPath"].Value;
-                var syncUserName = rootWebConfig1.AppSettings.Settings["syncUserName"].Value;
+                System.Configuration.Configuration rootWebConfig = WebConfigurationManager.OpenWebConfiguration("/", webApp.Name);
+                var syncPath = rootWebConfig.AppSettings.Settings["syncPath"].Value;
+                var syncUserName = rootWebConfig.AppSettings.Settings["syncUserName"].Value;
                 var syncUserPassword = "SYNC_USER_PASSWORD_PLACEHOLDER";
-                var syncListSite = rootWebConfig1.AppSettings.Settings["syncSiteUrl"].Value;
+                var syncListSite = rootWebConfig.AppSettings.Settings["syncSiteUrl"].Value;
                 AdUserSyncHelper helper = new AdUserSyncHelper(syncPath, syncUserName, syncUserPassword, syncListSite);
                 // The update pass runs before the deletion pass, so a failure during the update
                 // pass means no deletions happen on that run.
