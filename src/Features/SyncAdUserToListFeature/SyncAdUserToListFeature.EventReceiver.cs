@@ -35,7 +35,6 @@ namespace SyncAdUserToList.Features.SyncAdUserToListFeature
                     // The feature has to be web-application scoped; at any other scope this cast
                     // throws.
                     SPWebApplication webApp = (SPWebApplication)properties.Feature.Parent;
-                    SPSite site = properties.Feature.Parent as SPSite;
 
                     // Removing a job of the same name first keeps reactivation from failing or
                     // duplicating the schedule.
