@@ -51,13 +51,13 @@ namespace SyncAdUserToList.Features.SyncAdUserToListFeature
 
 
         /// <summary>Creates the job.</summary>
-        /// <param name="site">The web application.</param>
-        private bool CreateJob(SPWebApplication site)
+        /// <param name="webApp">The web application.</param>
+        private bool CreateJob(SPWebApplication webApp)
         {
             bool retVal = false;
             try
             {
-                SyncAdUserJob job = new SyncAdUserJob(JobName, site);
+                SyncAdUserJob job = new SyncAdUserJob(JobName, webApp);
                 // Runs every 15 minutes, starting at some second between 0 and 59 within the
                 // minute.
                 SPMinuteSchedule schedule = new SPMinuteSchedule();
@@ -80,9 +80,9 @@ namespace SyncAdUserToList.Features.SyncAdUserToListFeature
         /// Deletes the existing job
         /// </summary>
         /// <param name="jobName">Name of the job.</param>
-        /// <param name="site">The web application.</param>
+        /// <param name="webApp">The web application.</param>
         /// <returns>Boolean regarding the success of deleting the job</returns>
-        public bool DeleteExistingJob(string jobName, SPWebApplication site)
+        public bool DeleteExistingJob(string jobName, SPWebApplication webApp)
         {
             bool retVal = false;
             try
@@ -90,7 +90,7 @@ namespace SyncAdUserToList.Features.SyncAdUserToListFeature
                 // Deleting from the collection while iterating it may throw; the catch then
                 // returns whatever was recorded before the failure.
                 foreach (SPJobDefinition job in
-                         site.JobDefinitions)
+                         webApp.JobDefinitions)
                 {
                     if (job.Name == jobName)
                     {
